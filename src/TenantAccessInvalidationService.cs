@@ -29,15 +29,10 @@ public sealed class TenantAccessInvalidationService : BackgroundService
 
     protected override Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var tenantEventsTask = ListenAsync(
-            TenantAccessChangedSubject,
-            stoppingToken);
-        var companyEventsTask = ListenAsync(
-            JetStreamSubjects.StaffCompanies.Subject,
-            stoppingToken);
         // Both subscriptions run at the same time, and the service ends only when both loops have
         // ended.
-        return Task.WhenAll(tenantEventsTask, companyEventsTask);
+        return Task.WhenAll(ListenAsync(TenantAccessChangedSubject, stoppingToken),
+            ListenAsync(JetStreamSubjects.StaffCompanies.Subject, stoppingToken));
     }
 
     private async Task ListenAsync(string subject, CancellationToken ct)
